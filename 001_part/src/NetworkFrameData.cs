@@ -259,7 +259,23 @@ public class NetworkFrameData
 
     public void SetViewIdsForPhotonSerializeData(List<object> updates, int code)
     {
-        
+        // The IDs go on the last event fed for the code in the current frame
+        var events = data[lastPreviewedIndex].categoryToBytes[code];
+        var netEvent = events[events.Count - 1];
+        if (netEvent.viewIds == null)
+        {
+            netEvent.viewIds = new List<int>();
+        }
+
+        foreach (var update in updates)
+        {
+            // Each view's data is a list whose first item is its view ID; other entries of the
+            // batch, such as a timestamp or a level prefix, are not view data
+            if (update is IList<object> viewData)
+            {
+                netEvent.viewIds.Add((int) viewData[0]);
+            }
+        }
     }
 }
 #pragma warning restore CS0618
