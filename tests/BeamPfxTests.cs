@@ -169,13 +169,15 @@ public class BeamPfxTests
     }
 
     [Fact]
-    public void TemporalAntialiasingJittersTheProjectionAndResetsItAfterTheFrame()
+    public void TemporalAntialiasingJittersTheProjectionResetsItAfterTheFrameAndAddsItsDepthFlags()
     {
         var (layer, camera) = CreateLayer(Profile("", "", false, ""), Antialiasing.TemporalAntialiasing);
         var probe = layer.gameObject.AddComponent<ProjectionProbe>();
+        camera.depthTextureMode = DepthTextureMode.DepthNormals;
         camera.Render();
         Assert.NotEqual(camera.nonJitteredProjectionMatrix, probe.seen);
         Assert.Equal(camera.nonJitteredProjectionMatrix, camera.projectionMatrix);
+        Assert.Equal(DepthTextureMode.Depth | DepthTextureMode.DepthNormals | DepthTextureMode.MotionVectors, camera.depthTextureMode);
     }
 
     [Fact]
