@@ -22,8 +22,8 @@ for (var i = first; i <= frames.lastPreviewedIndex; i++)
     Console.WriteLine($"frame {i}: total {frames.GetTotalBytesForFrame(i)} bytes, code 200: {frames.GetBytesForRaiseCode(i, 200)}, code 201: {frames.GetBytesForRaiseCode(i, 201)}, view IDs: {frames.GetViewIDCountForFrame(i)}");
 Console.WriteLine($"used frames: {frames.GetUsedCount()}; colour of 200: {frames.GetRenderColour(200)}, of 201: {frames.GetRenderColour(201)}");
 frames.SaveToDisk();
-frames.LoadFromFile("PackageCounter.json");
-Console.WriteLine($"loaded from PackageCounter.json: index {frames.lastPreviewedIndex}, used frames {frames.GetUsedCount()} (the engine's JSON leaves dictionaries out)");
+frames.LoadFromFile(frames.DefaultDirectory() + "PackageCounter.json");
+Console.WriteLine($"loaded from Analysis/PackageCounter.json: index {frames.lastPreviewedIndex}, used frames {frames.GetUsedCount()} (the engine's JSON leaves dictionaries out)");
 frames.LoadFromJson(frames.GetJson());
 Console.WriteLine($"loaded from JSON: index {frames.lastPreviewedIndex}; default directory: {frames.DefaultDirectory()}");
 frames.Clear();

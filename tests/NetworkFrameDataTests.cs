@@ -74,16 +74,26 @@ public class NetworkFrameDataTests
         frames.CloseFrame();
         var json = frames.GetJson();
         frames.SaveToDisk();
+        var path = frames.DefaultDirectory() + "PackageCounter.json";
+        try
+        {
+            var loaded = Fresh();
+            loaded.LoadFromFile(path);
+            Assert.Equal(1, loaded.lastPreviewedIndex);
+            Assert.Equal(600, loaded.data.Length);
+            Assert.Equal(0, loaded.GetUsedCount());
 
-        var loaded = Fresh();
-        loaded.LoadFromFile("PackageCounter.json");
-        Assert.Equal(1, loaded.lastPreviewedIndex);
-        Assert.Equal(600, loaded.data.Length);
-        Assert.Equal(0, loaded.GetUsedCount());
-
-        loaded = Fresh();
-        loaded.LoadFromJson(json);
-        Assert.Equal(1, loaded.lastPreviewedIndex);
+            loaded = Fresh();
+            loaded.LoadFromJson(json);
+            Assert.Equal(1, loaded.lastPreviewedIndex);
+            Assert.Equal(600, loaded.data.Length);
+            loaded.FeedCurrentFrame(200, 8);
+            Assert.Equal(1, loaded.GetUsedCount());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 
     [Fact]

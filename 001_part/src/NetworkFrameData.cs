@@ -7,6 +7,7 @@ using UnityEngine;
 [Serializable]
 public class NetworkFrameData
 {
+    [Serializable]
     public struct NetworkedFrame
     {
         public Dictionary<int, List<NetEvent>> categoryToBytes;
@@ -199,7 +200,8 @@ public class NetworkFrameData
 
     public void SaveToDisk()
     {
-        File.WriteAllText(FILE_NAME + ".json", GetJson());
+        Directory.CreateDirectory(DefaultDirectory());
+        File.WriteAllText(DefaultDirectory() + FILE_NAME + ".json", GetJson());
     }
 
     private void SaveScratchFileToDisk(string contents)

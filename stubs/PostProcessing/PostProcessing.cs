@@ -28,6 +28,7 @@ namespace UnityEngine.Rendering.PostProcessing
     {
         public virtual void Init() { }
         public virtual DepthTextureMode GetCameraFlags() => DepthTextureMode.None;
+        public virtual void Release() { }
         public abstract void Render(PostProcessRenderContext context);
         internal abstract void SetSettings(PostProcessEffectSettings settings);
     }

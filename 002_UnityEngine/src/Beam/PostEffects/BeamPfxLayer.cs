@@ -56,10 +56,11 @@ namespace Beam.PostEffects {
         public BeamPfxProfile Profile {
             get { return _profileInstance; }
             // The assigned profile is used as given, not copied, and is owned here from then on:
-            // it is destroyed on the next assignment and disposed in OnDestroy. The lookup is
+            // it is disposed and destroyed on the next assignment and in OnDestroy. The lookup is
             // rebuilt because it still points at the old instance's lists.
             set {
                 if (_profileInstance != null) {
+                    _profileInstance.Dispose();
                     Destroy(_profileInstance);
                 }
                 _profileInstance = value;

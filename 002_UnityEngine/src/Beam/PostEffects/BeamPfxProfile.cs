@@ -2,7 +2,7 @@
  * Holds the custom effects as four ordered lists of Pfx entries, one per stage. Each entry pairs a
  * settings object with a renderer that is created on first use. CopySettings appends clones of
  * another profile's settings, which is how BeamPfxLayer builds its private copy, and Dispose
- * destroys those settings objects. TryGetSettings searches the lists in stage order and returns
+ * releases the entries' renderers and destroys those settings objects. TryGetSettings searches the lists in stage order and returns
  * the first entry whose settings type is exactly T.
  */
 using System.Collections.Generic;
@@ -46,6 +46,10 @@ namespace Beam.PostEffects {
         /// non-asset objects such as the clones that CopySettings creates.
         /// </summary>
         public void Dispose() {
+            if (_renderer != null) {
+                _renderer.Release();
+                _renderer = null;
+            }
             Object.DestroyImmediate(_settings, false);
         }
     }
