@@ -4,8 +4,8 @@
  * classes and structs that lack [Serializable], left out as the engine's serializer leaves them out.
  */
 using System;
-using System.Collections.Generic;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;

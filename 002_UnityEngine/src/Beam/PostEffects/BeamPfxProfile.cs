@@ -2,8 +2,8 @@
  * Holds the custom effects as four ordered lists of Pfx entries, one per stage. Each entry pairs a
  * settings object with a renderer that is created on first use. CopySettings appends clones of
  * another profile's settings, which is how BeamPfxLayer builds its private copy, and Dispose
- * releases the entries' renderers and destroys those settings objects. TryGetSettings searches the lists in stage order and returns
- * the first entry whose settings type is exactly T.
+ * releases the entries' renderers and destroys those settings objects. TryGetSettings searches the
+ * lists in stage order and returns the first entry whose settings type is exactly T.
  */
 using System.Collections.Generic;
 using UnityEngine;
