@@ -21,7 +21,7 @@ namespace Beam.PostEffects {
 
         /// <summary>
         /// Sentinel meaning there is no temporary texture to release; every release check below
-        /// fires only for values above -1.
+        /// fires only for values above it.
         /// </summary>
         public const int RELEASE_TARGET = -1;
 
@@ -329,7 +329,7 @@ namespace Beam.PostEffects {
             context.source = tempTarget;
             context.destination = finalDestination;
 
-            if (lastTarget > -1)
+            if (lastTarget > RELEASE_TARGET)
                 context.command.ReleaseTemporaryRT(lastTarget);
 
             return tempTarget;
@@ -357,7 +357,7 @@ namespace Beam.PostEffects {
             context.source = tempTarget;
             context.destination = finalDestination;
 
-            if (lastTarget > -1)
+            if (lastTarget > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(lastTarget);
 
             return tempTarget;
@@ -471,11 +471,11 @@ namespace Beam.PostEffects {
             context.source = context.destination;
             context.destination = finalDestination;
 
-            if (releaseTargetAfterUse > -1)
+            if (releaseTargetAfterUse > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(releaseTargetAfterUse);
 
             // Done with the previous target, release it if needed
-            if (lastTarget > -1)
+            if (lastTarget > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(lastTarget);
 
             cmd.EndSample("UnityStack");
@@ -567,10 +567,10 @@ namespace Beam.PostEffects {
             ApplyFlip(context, material.properties);
             cmd.BlitFullscreenTriangle(context.source, context.destination, material, 0, false);
 
-            if (tempTarget > -1)
+            if (tempTarget > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(tempTarget);
 
-            if (lastTarget > -1)
+            if (lastTarget > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(lastTarget);
 
             cmd.EndSample("FinalPass");
