@@ -74,34 +74,34 @@ public class NetworkFrameData
     public virtual void FeedCurrentFrame(int code, int bytes)
     {
         // Let's try count the number of bytes according to the code
-        var newFrame = data[lastPreviewedIndex];
+        var currentFrame = data[lastPreviewedIndex];
 
         // A slot can still be null before the first CloseFrame or after Clear. Because
         // NetworkedFrame is a struct, the updated copy has to be written back into the array or
         // the new dictionary is lost.
-        if (newFrame.categoryToBytes == null)
+        if (currentFrame.categoryToBytes == null)
         {
-            newFrame.categoryToBytes = new Dictionary<int, List<NetEvent>>();
-            data[lastPreviewedIndex] = newFrame;
+            currentFrame.categoryToBytes = new Dictionary<int, List<NetEvent>>();
+            data[lastPreviewedIndex] = currentFrame;
         }
 
         // Mutable dictionary
-        if (newFrame.categoryToBytes.TryGetValue(code, out var viewIDsForOneCode))
+        if (currentFrame.categoryToBytes.TryGetValue(code, out var eventsForCode))
         {
             // Append number of bytes
-            var reference = viewIDsForOneCode[viewIDsForOneCode.Count - 1];
+            var lastEvent = eventsForCode[eventsForCode.Count - 1];
 
             // NetEvent is a class, so this changes the stored entry directly and the write-back
             // below leaves the list as it is. Bytes for a code that is fed again in one frame add
             // up in the last event, e.g. 40 then 24 gives 64.
-            reference.byteCount += bytes;
+            lastEvent.byteCount += bytes;
 
-            viewIDsForOneCode[viewIDsForOneCode.Count - 1] = reference;
+            eventsForCode[eventsForCode.Count - 1] = lastEvent;
         }
         else
         {
             // if it the List does not exist then create a new one
-            newFrame.categoryToBytes.Add(code, new List<NetEvent>() {new NetEvent {byteCount = bytes}});
+            currentFrame.categoryToBytes.Add(code, new List<NetEvent>() {new NetEvent {byteCount = bytes}});
         }
     }
 
@@ -117,9 +117,9 @@ public class NetworkFrameData
 
         foreach (var pair in categoryToBytes)
         {
-            foreach (var byteToAssociatedViewIDs in pair.Value)
+            foreach (var netEvent in pair.Value)
             {
-                total += byteToAssociatedViewIDs.byteCount;
+                total += netEvent.byteCount;
             }
         }
 
@@ -129,12 +129,12 @@ public class NetworkFrameData
     public int GetBytesForRaiseCode(int index, int code)
     {
         var networkedFrame = data[index];
-        var categoryToViewIDs = networkedFrame.categoryToBytes;
-        if (categoryToViewIDs != null && categoryToViewIDs.TryGetValue(code, out var exists))
+        var categoryToBytes = networkedFrame.categoryToBytes;
+        if (categoryToBytes != null && categoryToBytes.TryGetValue(code, out var events))
         {
             // Reads only the last event for the code, whereas GetTotalBytesForFrame adds up every
             // event in the list.
-            return exists[exists.Count - 1].byteCount;
+            return events[events.Count - 1].byteCount;
         }
 
         return 0;
