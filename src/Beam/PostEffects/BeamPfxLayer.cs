@@ -429,12 +429,12 @@ namespace Beam.PostEffects {
         /// stage's output, which is released once the blit has read it.
         /// </summary>
         int RenderUnityStackPfx(PostProcessRenderContext context, bool isFinalPass, int releaseTargetAfterUse = RELEASE_TARGET) {
-            var material = context.propertySheets.Get(context.resources.shaders.uber);
-            material.ClearKeywords();
-            material.properties.Clear();
+            var uberSheet = context.propertySheets.Get(context.resources.shaders.uber);
+            uberSheet.ClearKeywords();
+            uberSheet.properties.Clear();
             // Binds white as the auto-exposure texture, since nothing in this chain writes one.
-            material.properties.SetTexture(ShaderIDs.AutoExposureTex, RuntimeUtilities.whiteTexture);
-            context.uberSheet = material;
+            uberSheet.properties.SetTexture(ShaderIDs.AutoExposureTex, RuntimeUtilities.whiteTexture);
+            context.uberSheet = uberSheet;
 
             var cmd = context.command;
             cmd.BeginSample("UnityStack");
@@ -450,7 +450,7 @@ namespace Beam.PostEffects {
                 // With FXAA on and keepAlpha off, the uber pass stores luma in alpha for the FXAA
                 // final pass to read.
                 if (_antialiasingMode == PostProcessLayer.Antialiasing.FastApproximateAntialiasing && !_fxaa.keepAlpha)
-                    material.properties.SetFloat(ShaderIDs.LumaInAlpha, 1f);
+                    uberSheet.properties.SetFloat(ShaderIDs.LumaInAlpha, 1f);
             }
 
             // If motion blur ran, context.source now points at its temporary output, which is
@@ -458,15 +458,15 @@ namespace Beam.PostEffects {
             int lastTarget = RenderUnityStackEffect<MotionBlur>(context, useTempTarget: true);
 
             if (isFinalPass) {
-                material.EnableKeyword("FINALPASS");
-                ApplyFlip(context, material.properties);
+                uberSheet.EnableKeyword("FINALPASS");
+                ApplyFlip(context, uberSheet.properties);
             } else {
                 // Intermediate outputs get only the platform's default flip; the context flip is
                 // applied where the camera target is written.
-                ApplyDefaultFlip(material.properties);
+                ApplyDefaultFlip(uberSheet.properties);
             }
 
-            RuntimeUtilities.BlitFullscreenTriangle(cmd, context.source, context.destination, material, 0, false);
+            RuntimeUtilities.BlitFullscreenTriangle(cmd, context.source, context.destination, uberSheet, 0, false);
 
             context.source = context.destination;
             context.destination = finalDestination;
@@ -539,18 +539,18 @@ namespace Beam.PostEffects {
             var cmd = context.command;
             cmd.BeginSample("FinalPass");
 
-            var material = context.propertySheets.Get(context.resources.shaders.finalPass);
-            material.ClearKeywords();
-            material.properties.Clear();
-            context.uberSheet = material;
+            var finalPassSheet = context.propertySheets.Get(context.resources.shaders.finalPass);
+            finalPassSheet.ClearKeywords();
+            finalPassSheet.properties.Clear();
+            context.uberSheet = finalPassSheet;
 
             int tempTarget = RELEASE_TARGET;
 
             if (_antialiasingMode == PostProcessLayer.Antialiasing.FastApproximateAntialiasing) {
-                material.EnableKeyword(_fxaa.fastMode ? "FXAA_LOW" : "FXAA");
+                finalPassSheet.EnableKeyword(_fxaa.fastMode ? "FXAA_LOW" : "FXAA");
 
                 if (_fxaa.keepAlpha)
-                    material.EnableKeyword("FXAA_KEEP_ALPHA");
+                    finalPassSheet.EnableKeyword("FXAA_KEEP_ALPHA");
             } else if (_antialiasingMode == PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing && _smaa.IsSupported()) {
                 var finalDestination = context.destination;
 
@@ -564,8 +564,8 @@ namespace Beam.PostEffects {
                 context.destination = finalDestination;
             }
 
-            ApplyFlip(context, material.properties);
-            cmd.BlitFullscreenTriangle(context.source, context.destination, material, 0, false);
+            ApplyFlip(context, finalPassSheet.properties);
+            cmd.BlitFullscreenTriangle(context.source, context.destination, finalPassSheet, 0, false);
 
             if (tempTarget > RELEASE_TARGET)
                 cmd.ReleaseTemporaryRT(tempTarget);
